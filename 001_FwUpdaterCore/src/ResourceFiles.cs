@@ -1,0 +1,38 @@
+using System.Collections.Generic;
+using System.IO;
+
+namespace FwUpdaterCore
+{
+	public class ResourceFiles
+	{
+		public List<string> sm_files = new List<string>();
+		private ResourceFiles() { }
+		public void UnpackFwFile(byte[] resource, string fwFileName)
+		{ 
+			string strDirPath = Directory.GetCurrentDirectory();
+			SaveResourceToDisk(resource, strDirPath + "\\" + fwFileName);
+			sm_files.Add(strDirPath + "\\" + fwFileName);
+		}
+
+		public void RemoveUnpackedFiles()
+		{ 
+
+			foreach (string filename in sm_files)
+			{
+				File.Delete(filename);
+			}
+			sm_files.Clear();
+		}
+
+
+		private void SaveResourceToDisk(byte[] resource, string resourceFile)
+		{
+			File.Delete(resourceFile);
+			FileStream fs = new FileStream(resourceFile, FileMode.CreateNew, FileAccess.Write, FileShare.Write);
+			fs.Write(resource, 0, resource.Length);
+			fs.Close();
+
+			sm_files.Add(resourceFile);
+		}
+	}
+}
