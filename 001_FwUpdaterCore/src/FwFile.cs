@@ -53,7 +53,7 @@ namespace FwUpdaterCore
 
                 if (this._image != null)
                 {
-                    modelId = Utilities.GetImageDeviceInformation(this._image).ModelId;
+                    modelId = FwUpdateAPI.Utilities.GetImageDeviceInformation(this._image).ModelId;
                 }
 
                 // With no image this is "0000".
@@ -75,7 +75,7 @@ namespace FwUpdaterCore
 
                 if (this._image != null)
                 {
-                    string nvm = Utilities.GetImageFullNvmVersion(this._image);
+                    string nvm = FwUpdateAPI.Utilities.GetImageFullNvmVersion(this._image);
                     if (String.IsNullOrEmpty(nvm))
                         nvm = "0.00";
                     string[] versions = nvm.Split('.');
@@ -98,7 +98,7 @@ namespace FwUpdaterCore
             {
                 if (this._image != null)
                 {
-                    return Utilities.GetImageOsNativePciEnumerationStatus(this._image);
+                    return FwUpdateAPI.Utilities.GetImageOsNativePciEnumerationStatus(this._image);
                 }
 
                 return null;
@@ -111,7 +111,7 @@ namespace FwUpdaterCore
             {
                 if (this._image != null)
                 {
-                    return Utilities.GetImageRtd3CapableStatus(this._image);
+                    return FwUpdateAPI.Utilities.GetImageRtd3CapableStatus(this._image);
                 }
 
                 return null;

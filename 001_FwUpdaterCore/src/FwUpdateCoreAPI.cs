@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using HP.Mobile.Shared;
 using FwUpdateAPI;
 using System.Management;
 using System.Management.Automation;

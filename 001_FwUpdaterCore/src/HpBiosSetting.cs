@@ -1,5 +1,3 @@
-using HPBIOSUpd5SndNS;
-
 namespace FwUpdaterCore
 {
     internal class HpBiosSetting
