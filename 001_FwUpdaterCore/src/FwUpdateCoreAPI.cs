@@ -447,7 +447,7 @@ namespace FwUpdaterCore
                 LastError = "Load Devices Succeeded";
                 return FWU_CORE_API_RESULT.SUCCESS;
             }
-            LastError = sm_controllers.ErrorMessage + "\n" + Properties.Resources.LoadControllerFail;
+            LastError = sm_devices.ErrorMessage + "\n" + Properties.Resources.LoadControllerFail;
             return FWU_CORE_API_RESULT.LOAD_CONTROLLER_FAILED;
         }
 
