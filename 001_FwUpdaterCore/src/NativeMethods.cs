@@ -40,6 +40,11 @@ namespace FwUpdaterCore {
 		[return: MarshalAs(UnmanagedType.U1)]
 		static private extern bool SetFanPercentagex64(IntPtr handle, byte percentage);
 
+		// Sets the device's power sensitivity.
+		[DllImport("NativeBridgex64.dll", EntryPoint = "SetPowerSensitivity", CallingConvention = CallingConvention.Cdecl)]
+		[return: MarshalAs(UnmanagedType.U1)]
+		static private extern bool SetPowerSensitivityx64(IntPtr handle, byte sensitivity);
+
 		// Validate an image, returns 0 on failure.
 		[DllImport("NativeBridgex64.dll", EntryPoint = "AuthenticateImage", CallingConvention = CallingConvention.Cdecl)]
 		static private extern UInt32 AuthenticateImagex64(IntPtr handle);
@@ -100,6 +105,11 @@ namespace FwUpdaterCore {
 		[DllImport("NativeBridgeWin32.dll", EntryPoint = "SetFanPercentage", CallingConvention = CallingConvention.Cdecl)]
 		[return: MarshalAs(UnmanagedType.U1)]
 		static private extern bool SetFanPercentageWin32(IntPtr handle, byte percentage);
+
+		// Sets the device's power sensitivity.
+		[DllImport("NativeBridgeWin32.dll", EntryPoint = "SetPowerSensitivity", CallingConvention = CallingConvention.Cdecl)]
+		[return: MarshalAs(UnmanagedType.U1)]
+		static private extern bool SetPowerSensitivityWin32(IntPtr handle, byte sensitivity);
 
 		// Validate an image, returns 0 on failure.
 		[DllImport("NativeBridgeWin32.dll", EntryPoint = "AuthenticateImage", CallingConvention = CallingConvention.Cdecl)]
@@ -180,6 +190,14 @@ namespace FwUpdaterCore {
 				return SetFanPercentageWin32(handle, percentage);
 			}
 			return SetFanPercentagex64(handle, percentage);
+		}
+		public static bool SetPowerSensitivity(IntPtr handle, byte sensitivity)
+		{
+			if (!Environment.Is64BitProcess)
+			{
+				return SetPowerSensitivityWin32(handle, sensitivity);
+			}
+			return SetPowerSensitivityx64(handle, sensitivity);
 		}
 		public static UInt32 AuthenticateImage(IntPtr handle)
 		{

@@ -7,6 +7,7 @@ namespace FwUpdaterCore
 	{
 		public List<string> sm_files = new List<string>();
 		private ResourceFiles() { }
+		public static ResourceFiles Instance { get; } = new ResourceFiles();
 		public void UnpackFwFile(byte[] resource, string fwFileName)
 		{ 
 			string strDirPath = Directory.GetCurrentDirectory();
