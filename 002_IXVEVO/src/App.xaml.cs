@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Windows;
 using System.Threading.Tasks;
+using FwUpdaterCore;
 
 
 namespace IXVEVO

@@ -88,6 +88,10 @@ namespace IXVEVO
         /// </summary>
         public HPFirmwareWinRegistry() : base(REG_KEY, true) { }
         /// <summary>
+        /// Construction for one device, by its serial number: a key under ours.
+        /// </summary>
+        public HPFirmwareWinRegistry(string serial) : base(REG_KEY + @"\" + serial, true) { }
+        /// <summary>
         /// Get/set the Available Package Version
         /// </summary>
         public string AvailablePackageVersion
