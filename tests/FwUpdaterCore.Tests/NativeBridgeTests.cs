@@ -20,8 +20,13 @@ namespace FwUpdaterCore.Tests
             return image;
         }
 
+        /// <summary>
+        /// Puts the DMC, firmware 1.2.3.4, on the machine and opens it.
+        /// </summary>
         private static IntPtr Open(StubMachine m)
         {
+            Directory.CreateDirectory(m.PathOf("hid"));
+            File.WriteAllBytes(m.PathOf(Dmc), Firmware(1234));
             var path = new StringBuilder(1024);
             Assert.True(NativeMethods.GetDevicePath(0x03F0, 0x0667, 0xFF00, path, path.Capacity));
             Assert.Equal(m.PathOf(Dmc), path.ToString());
@@ -35,12 +40,9 @@ namespace FwUpdaterCore.Tests
         {
             using (var m = new StubMachine())
             {
-                Directory.CreateDirectory(m.PathOf("hid"));
-                File.WriteAllBytes(m.PathOf(Dmc), Firmware(1234));
+                var handle = Open(m);
                 Assert.False(NativeMethods.GetDevicePath(0x03F0, 0x0668, 0xFF00, new StringBuilder(1024), 1024));
                 Assert.Equal(IntPtr.Zero, NativeMethods.OpenDevice(m.PathOf("hid/none")));
-
-                var handle = Open(m);
                 var buffer = new byte[4];
                 Assert.True(NativeMethods.ReadFirmware(handle, 0, 4, buffer, buffer.Length));
                 Assert.Equal("1.2.3.4", Utilities.ParseFWVersion(BitConverter.ToUInt32(buffer, 0)));
@@ -54,8 +56,6 @@ namespace FwUpdaterCore.Tests
         {
             using (var m = new StubMachine())
             {
-                Directory.CreateDirectory(m.PathOf("hid"));
-                File.WriteAllBytes(m.PathOf(Dmc), Firmware(1234));
                 var handle = Open(m);
                 var image = Firmware(1300, 512);
                 Assert.True(NativeMethods.WritePage(handle, 0, image, 0));
@@ -77,8 +77,6 @@ namespace FwUpdaterCore.Tests
         {
             using (var m = new StubMachine())
             {
-                Directory.CreateDirectory(m.PathOf("hid"));
-                File.WriteAllBytes(m.PathOf(Dmc), Firmware(1234));
                 var handle = Open(m);
                 Assert.True(NativeMethods.SetForcePower(handle, true));
                 Assert.True(NativeMethods.SetFanPercentage(handle, 100));
