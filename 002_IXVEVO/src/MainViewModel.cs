@@ -203,6 +203,15 @@ namespace IXVEVO
         }
 
         /// <summary>
+        /// Opens the DMC; IntPtr.Zero when it does not answer.
+        /// </summary>
+        private IntPtr OpenDmc()
+        {
+            string path = GetDmcPath();
+            return path == null ? IntPtr.Zero : NativeMethods.OpenDevice(path);
+        }
+
+        /// <summary>
         /// The device is connected: found, its Thunderbolt controllers load, and its DMC answers.
         /// </summary>
         public bool CheckForDevice()
@@ -296,8 +305,7 @@ namespace IXVEVO
         /// </summary>
         private uint ReadDmcVersion()
         {
-            string path = GetDmcPath();
-            IntPtr handle = path == null ? IntPtr.Zero : NativeMethods.OpenDevice(path);
+            IntPtr handle = OpenDmc();
             if (handle == IntPtr.Zero)
             {
                 return 0;
@@ -396,8 +404,7 @@ namespace IXVEVO
         /// </summary>
         private bool FlashDmc(string file)
         {
-            string path = GetDmcPath();
-            IntPtr handle = path == null ? IntPtr.Zero : NativeMethods.OpenDevice(path);
+            IntPtr handle = OpenDmc();
             if (handle == IntPtr.Zero)
             {
                 InstallLogWriter.Log.Error(FwUpdaterCore.Properties.Resources.HIDOpenDeviceFail);
@@ -486,8 +493,7 @@ namespace IXVEVO
             {
                 return false;
             }
-            string path = GetDmcPath();
-            IntPtr handle = path == null ? IntPtr.Zero : NativeMethods.OpenDevice(path);
+            IntPtr handle = OpenDmc();
             if (handle == IntPtr.Zero)
             {
                 return false;
