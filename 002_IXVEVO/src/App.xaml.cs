@@ -622,6 +622,7 @@ namespace IXVEVO
                         VM.WinRegistryWithSerial.ErrorCode = (int)ReturnCode;
                     }
                     AppRunningMutex.Dispose();
+                    FwUpdateCoreAPI.CleanUp();
                 }
                 catch (Exception)
                 {

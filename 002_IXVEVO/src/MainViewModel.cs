@@ -181,11 +181,13 @@ namespace IXVEVO
             if (result != FWU_CORE_API_RESULT.SUCCESS)
             {
                 InstallLogWriter.Log.Error($"Initializing the controllers failed: {result}");
+                StatusText = FwUpdaterCore.Properties.Resources.InitControllerFail;
                 return false;
             }
             if (FwUpdateCoreAPI.IsDeviceDriverVersionTooOld(out string minimum, out string current))
             {
                 InstallLogWriter.Log.Error($"Thunderbolt driver {current} is older than {minimum}");
+                StatusText = FwUpdaterCore.Properties.Resources.ThunderboltDriverTooOld;
                 return false;
             }
             return true;
@@ -213,20 +215,25 @@ namespace IXVEVO
 
         /// <summary>
         /// The device is connected: found, its Thunderbolt controllers load, and its DMC answers.
+        /// When it is not, the status text says so.
         /// </summary>
         public bool CheckForDevice()
         {
             if (!LoadDeviceDLL())
             {
+                StatusText = Strings.Error_DeviceNotConnected;
                 return false;
             }
             var result = FwUpdateCoreAPI.LoadDevices();
             if (result != FWU_CORE_API_RESULT.SUCCESS)
             {
                 InstallLogWriter.Log.Error($"Loading the Thunderbolt devices failed: {result} {FwUpdateCoreAPI.LastError}");
+                StatusText = Strings.Error_DeviceNotConnected;
                 return false;
             }
-            return GetDmcPath() != null;
+            bool answers = GetDmcPath() != null;
+            StatusText = answers ? string.Empty : Strings.Error_DeviceNotConnected;
+            return answers;
         }
 
         /// <summary>
@@ -462,6 +469,10 @@ namespace IXVEVO
                     flashed = false;
                 }
                 item.Status = flashed ? Strings.Status_Installed : Strings.Status_Failed;
+                if (flashed)
+                {
+                    item.InstalledVersion = item.AvailableVersion;
+                }
                 success &= flashed;
             }
             if (success)
@@ -479,8 +490,12 @@ namespace IXVEVO
             return success;
         }
 
+        /// <summary>
+        /// Reads the versions, as the interactive window does, and tells how long an update takes.
+        /// </summary>
         public void ShowApproximateTime()
         {
+            CheckFirmware();
             StatusText = FwUpdaterCore.Properties.Resources.FwUpdateTimeApproximation;
         }
 

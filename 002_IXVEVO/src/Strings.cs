@@ -18,6 +18,8 @@ namespace IXVEVO
 
         public static string Error_Install => Manager.GetString("Error_Install", Culture);
 
+        public static string Error_DeviceNotConnected => Manager.GetString("Error_DeviceNotConnected", Culture);
+
         public static string Title => Manager.GetString("Title", Culture);
 
         public static string Column_Name => Manager.GetString("Column_Name", Culture);
