@@ -272,11 +272,12 @@ namespace FwUpdaterCore
 
                 try
                 {
-                    ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+                    using ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                         "ROOT\\HP\\InstrumentedBIOS", 
                         "SELECT * FROM HP_BIOSSetting WHERE Name = 'Virtualization Technology for Directed I/O (VTd)'");
+                    using ManagementObjectCollection results = searcher.Get();
 
-                    foreach (ManagementObject queryObj in searcher.Get())
+                    foreach (ManagementObject queryObj in results)
                     {
                         PropertyData name = queryObj.Properties["Name"];
                         PropertyData value = queryObj.Properties["CurrentValue"];

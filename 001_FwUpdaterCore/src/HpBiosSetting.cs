@@ -1,3 +1,5 @@
+using System;
+
 namespace FwUpdaterCore
 {
     internal class HpBiosSetting
@@ -7,7 +9,8 @@ namespace FwUpdaterCore
         /// </summary>
         public static void SetDpControllerColdReset()
         {
-            NativeMethods.SetBiosUsbTypeCFirmwareUpdateStatus(true);
+            if (!NativeMethods.SetBiosUsbTypeCFirmwareUpdateStatus(true))
+                throw new Exception("Failed to set the BIOS USB Type-C firmware update flag.");
         }
     }
 }

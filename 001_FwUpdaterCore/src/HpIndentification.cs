@@ -11,8 +11,9 @@ namespace FwUpdaterCore
 
 			try
 			{
-				ManagementObjectSearcher mosEntries = new ManagementObjectSearcher(@"root\HP\InstrumentedBIOS", "SELECT * FROM HP_BIOSString");
-				var col = mosEntries.Get().Cast<ManagementObject>();
+				using ManagementObjectSearcher mosEntries = new ManagementObjectSearcher(@"root\HP\InstrumentedBIOS", "SELECT * FROM HP_BIOSString");
+				using var entries = mosEntries.Get();
+				var col = entries.Cast<ManagementObject>();
 				foreach (var record in col)
 				{
 					if (record.GetPropertyValue("Name").ToString() == "Product Name")
@@ -33,8 +34,8 @@ namespace FwUpdaterCore
 			string hpSystemId = string.Empty;
 			try
 			{
-				ManagementObjectSearcher mosEntries = new ManagementObjectSearcher(@"root\HP\InstrumentedBIOS", "SELECT * FROM HP_BIOSString");
-				var col = mosEntries.Get();
+				using ManagementObjectSearcher mosEntries = new ManagementObjectSearcher(@"root\HP\InstrumentedBIOS", "SELECT * FROM HP_BIOSString");
+				using var col = mosEntries.Get();
 				if (col.Count > 0)
 				{
 					foreach (ManagementBaseObject record in col)
@@ -59,9 +60,10 @@ namespace FwUpdaterCore
 
 			try
 			{
-				ManagementObjectSearcher mosEntries = new ManagementObjectSearcher("Select * from Win32_PnPEntity");
+				using ManagementObjectSearcher mosEntries = new ManagementObjectSearcher("Select * from Win32_PnPEntity");
 
-				foreach (ManagementObject record in mosEntries.Get())
+				using var col = mosEntries.Get();
+				foreach (ManagementObject record in col)
 				{
 					// Titan/Saturn
 					if (record["DeviceID"].ToString().Contains(HP_USB_PORT_VENDOR_KEYWORD + "&SUBSYS_0467"))
@@ -98,9 +100,10 @@ namespace FwUpdaterCore
 
 			try
 			{
-				ManagementObjectSearcher mosEntries = new ManagementObjectSearcher("Select * from Win32_PnPEntity");
+				using ManagementObjectSearcher mosEntries = new ManagementObjectSearcher("Select * from Win32_PnPEntity");
 
-				foreach (ManagementObject record in mosEntries.Get())
+				using var col = mosEntries.Get();
+				foreach (ManagementObject record in col)
 				{
 					// 8Targus_HBC_Pack
 					if (record["DeviceID"].ToString().Contains(HP_USB_PORT_VENDOR_KEYWORD + "&SUBSYS_82E7"))

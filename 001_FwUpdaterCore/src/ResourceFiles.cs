@@ -12,7 +12,6 @@ namespace FwUpdaterCore
 		{ 
 			string strDirPath = Directory.GetCurrentDirectory();
 			SaveResourceToDisk(resource, strDirPath + "\\" + fwFileName);
-			sm_files.Add(strDirPath + "\\" + fwFileName);
 		}
 
 		public void RemoveUnpackedFiles()
@@ -29,7 +28,7 @@ namespace FwUpdaterCore
 		private void SaveResourceToDisk(byte[] resource, string resourceFile)
 		{
 			File.Delete(resourceFile);
-			FileStream fs = new FileStream(resourceFile, FileMode.CreateNew, FileAccess.Write, FileShare.Write);
+			using FileStream fs = new FileStream(resourceFile, FileMode.CreateNew, FileAccess.Write, FileShare.Write);
 			fs.Write(resource, 0, resource.Length);
 			fs.Close();
 

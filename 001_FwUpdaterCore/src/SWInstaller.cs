@@ -16,7 +16,7 @@ namespace FwUpdaterCore
 			Global.Log.Information("Install software: " + softwareFilename);
 			try
 			{
-				Process p = new Process { StartInfo = { FileName = "msiexec.exe", Arguments = String.Format("/qn /i \"{0}\" ALLUSERS=1 AGREETOLICENSE=YES", SanitizePath(softwareFilename)), CreateNoWindow = true } };
+				using Process p = new Process { StartInfo = { FileName = "msiexec.exe", Arguments = String.Format("/qn /i \"{0}\" ALLUSERS=1 AGREETOLICENSE=YES", SanitizePath(softwareFilename)), CreateNoWindow = true } };
 				p.Start();
 				p.WaitForExit();
 				return p.ExitCode;
@@ -32,7 +32,7 @@ namespace FwUpdaterCore
 			Global.Log.Information("Uninstall software: " + softwareFilename);
 			try
 			{
-				Process p = new Process { StartInfo = { FileName = "msiexec.exe", Arguments = String.Format("/qn /x \"{0}\" ALLUSERS=1 AGREETOLICENSE=YES", SanitizePath(softwareFilename)), CreateNoWindow = true } };
+				using Process p = new Process { StartInfo = { FileName = "msiexec.exe", Arguments = String.Format("/qn /x \"{0}\" ALLUSERS=1 AGREETOLICENSE=YES", SanitizePath(softwareFilename)), CreateNoWindow = true } };
 				p.Start();
 				p.WaitForExit();
 				return p.ExitCode;
@@ -47,7 +47,7 @@ namespace FwUpdaterCore
 		{
 			try
 			{
-				Process p = new Process { StartInfo = { FileName = "msiexec.exe", Arguments = String.Format("/qn /f \"{0}\" ALLUSERS=1 AGREETOLICENSE=YES", SanitizePath(installerPathAndName)), CreateNoWindow = true } };
+				using Process p = new Process { StartInfo = { FileName = "msiexec.exe", Arguments = String.Format("/qn /f \"{0}\" ALLUSERS=1 AGREETOLICENSE=YES", SanitizePath(installerPathAndName)), CreateNoWindow = true } };
 				p.Start();
 				p.WaitForExit();
 				return p.ExitCode;

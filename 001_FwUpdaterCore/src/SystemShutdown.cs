@@ -12,7 +12,7 @@ namespace FwUpdaterCore
         public static void Init(int timeMilli)
         {
             Thread.Sleep(timeMilli);
-            var shutdown = new ManagementClass("Win32_OperatingSystem");
+            using var shutdown = new ManagementClass("Win32_OperatingSystem");
             shutdown.Get();
             const string ENABLE_PRIVILEGE = "SeShutdownPrivilege";
             // Execution continues even if the privilege cannot be enabled. Win32Shutdown may then
@@ -29,7 +29,8 @@ namespace FwUpdaterCore
             // In Win32Shutdown, flag 2 requests a reboot without forcing applications to close.
             inParams["Flags"] = "2";
             inParams["Reserved"] = "0";
-            foreach (ManagementObject instance in shutdown.GetInstances())
+            using var instances = shutdown.GetInstances();
+            foreach (ManagementObject instance in instances)
             {
                 try
                 {
@@ -38,10 +39,12 @@ namespace FwUpdaterCore
                 catch (ManagementException e)
                 {
                     Console.WriteLine(e.ToString());
-                    // Blocks until a key is pressed, so an unattended run stops here after a
-                    // failure.
-                    Console.ReadKey();
+                    // Waits for a key only where a console reads input; an unattended run (a
+                    // service, or no console) goes on.
+                    if (!Console.IsInputRedirected)
+                        Console.ReadKey();
                 }
+                instance.Dispose();
             }
         }
     }

@@ -88,7 +88,7 @@ namespace System.Management
         public PropertyData this[string name] => new PropertyData { Value = _owner[name] };
     }
 
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         internal XElement Element;
 
@@ -109,6 +109,10 @@ namespace System.Management
         public object GetPropertyValue(string propertyName) => this[propertyName];
 
         public PropertyDataCollection Properties => new PropertyDataCollection(this);
+
+        public void Dispose()
+        {
+        }
     }
 
     public class InvokeMethodOptions
