@@ -283,7 +283,7 @@ namespace IXVEVO
             }
             try
             {
-                AppRunningMutex = new Mutex(true, @"Global\{db5aadcc-6c8b-4931-8ab3-507cfec4c277}" +VM.Configuration.PackageName);
+                AppRunningMutex = new Mutex(false, @"Global\{db5aadcc-6c8b-4931-8ab3-507cfec4c277}" +VM.Configuration.PackageName);
                 if (!AppRunningMutex.WaitOne(TimeSpan.Zero, true))
                 {
                     if (!userNotify)
@@ -343,7 +343,7 @@ namespace IXVEVO
                     VM.WinRegistry.Reset();
                     for (int i = 0; i < VM.Configuration.DeviceVID.Count; i++)
                     {
-                        success = OnDemand.Setup(VM.Configuration.PackageName,
+                        success &= OnDemand.Setup(VM.Configuration.PackageName,
                            VM.Configuration.DeviceVID[i],
                            VM.Configuration.DevicePID[i]);
                     }
@@ -415,6 +415,7 @@ namespace IXVEVO
                     if (ww.ret == 1)
                     {
                         Shutdown();
+                        return;
                     }
                 }
                 wnd.Show();
@@ -600,7 +601,18 @@ namespace IXVEVO
                         Shutdown();
                     });
                 }
-            });
+            }).ContinueWith(task =>
+            {
+                InstallLogWriter.Log.Error(task.Exception.InnerException.ToString());
+                if (userNotify || nonInteractive || silent)
+                {
+                    ReturnCode = ExitCode.ERROR_INSTALL_FAILED;
+                    Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        Shutdown();
+                    });
+                }
+            }, TaskContinuationOptions.OnlyOnFaulted);
 
         }
         /// <summary>
