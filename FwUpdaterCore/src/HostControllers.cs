@@ -59,28 +59,28 @@ namespace FwUpdaterCore
                             // model ID and the board ID is stored as a second ID.
                             // FwUpdateCoreAPI.GetImageFile tries that second ID when the first
                             // matches no image.
-                            if ("83B2".Equals(hostControllerModelId) && "83B3".Equals(systemId))
+                            if (ModelId.COMPUTRON.Equals(hostControllerModelId) && ModelId.SKYFIRE.Equals(systemId))
                             {
                                 Global.Log.Information("Skyfile (83B3) platform with Computron (83B2) controller found");
                                 Global.Log.Information("Assign factory workaround model ID to 83B3");
 
                                 // Set on the SDK object, which HostController reads through
                                 // FactoryWorkaroundModelId.
-                                instanceController.Value.FactoryWorkaroundModelId = "83B3";
+                                instanceController.Value.FactoryWorkaroundModelId = ModelId.SKYFIRE;
                             }
-                            else if ("80D5".Equals(hostControllerModelId) && "80D6".Equals(systemId))
+                            else if (ModelId.VENETIAN.Equals(hostControllerModelId) && ModelId.ARIA.Equals(systemId))
                             {
                                 Global.Log.Information("Aria (80D6) platform with Venetian (80D5) controller found");
                                 Global.Log.Information("Assign factory workaround model ID to 80D6");
 
-                                instanceController.Value.FactoryWorkaroundModelId = "80D6";
+                                instanceController.Value.FactoryWorkaroundModelId = ModelId.ARIA;
                             }
-                            else if ("80D6".Equals(hostControllerModelId) && "80D5".Equals(systemId))
+                            else if (ModelId.ARIA.Equals(hostControllerModelId) && ModelId.VENETIAN.Equals(systemId))
                             {
                                 Global.Log.Information("Venetian (80D5) platform with Aria (80D6) controller found");
                                 Global.Log.Information("Assign factory workaround model ID to 80D5");
 
-                                instanceController.Value.FactoryWorkaroundModelId = "80D5";
+                                instanceController.Value.FactoryWorkaroundModelId = ModelId.VENETIAN;
                             }
 
                             Controllers.Add(hostController);
