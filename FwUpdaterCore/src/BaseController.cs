@@ -61,8 +61,7 @@ namespace FwUpdaterCore
                     throw;
                 }
 
-                var pack_version = nvmVersion + "." + currPdVersion;
-                return pack_version;
+                return nvmVersion + "." + currPdVersion;
             }
         }
 

@@ -79,9 +79,8 @@ namespace FwUpdaterCore
             {
                 var query = new ManagementObjectSearcher("root\\WMI", "SELECT * FROM MTBT_ForcePower");
                 var queryCollection = query.Get().Cast<ManagementObject>();
-                foreach (var o in queryCollection)
+                foreach (var obj in queryCollection)
                 {
-                    var obj = o;
                     var inputArgs = obj.GetMethodParameters("SetForcePower");
                     inputArgs["Data"] = toggle;
                     obj.InvokeMethod("SetForcePower", inputArgs, null);
@@ -108,7 +107,7 @@ namespace FwUpdaterCore
             EtdDriverDllApi.OutPortB(0x08FF, 0);
             var pmWakeStatus = EtdDriverDllApi.InPortB(0x800 + 4);
             // Masking with 0xFE clears bit 0 only; for example, 0x35 becomes 0x34.
-            var pmWakeStatus2 = unchecked((Int32) pmWakeStatus & 0xFe);
+            var pmWakeStatus2 = pmWakeStatus & 0xFE;
             EtdDriverDllApi.OutPortB(0x800 + 4, (byte)pmWakeStatus2);
 
             // Set GPE control at offset

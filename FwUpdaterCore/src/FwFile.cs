@@ -86,9 +86,7 @@ namespace FwUpdaterCore
                         currPdVersion = "0.0.0.0";
                 }
 
-                var pack_version = nvmVersion + "." + currPdVersion;
-
-                return pack_version;
+                return nvmVersion + "." + currPdVersion;
             }
         }
 

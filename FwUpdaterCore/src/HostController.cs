@@ -39,15 +39,14 @@ namespace FwUpdaterCore
                 {
                     // Normalizes to uppercase hex with at least four digits. For example, "0x83b2"
                     // gives "83B2" and "0x1A" gives "001A". Null or non-hex input returns "".
-                    string ctrl_id = this.SdkHostController.ModelId;
-                    if (ctrl_id.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+                    string hexModelId = this.SdkHostController.ModelId;
+                    if (hexModelId.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
                     {
-                        ctrl_id = ctrl_id.Substring(2);
+                        hexModelId = hexModelId.Substring(2);
                     }
-                    UInt32 ctrl_Id = 0;
-                    ctrl_Id = Convert.ToUInt32(ctrl_id, 16);
+                    UInt32 modelId = Convert.ToUInt32(hexModelId, 16);
 
-                    return ctrl_Id.ToString("X4"); // using convention of 4 digits
+                    return modelId.ToString("X4"); // using convention of 4 digits
                 }
                 catch
                 {

@@ -7,7 +7,7 @@ namespace FwUpdaterCore
 	{
 		protected string GetHpSystemName()
 		{
-			string hpSystemName = string.Empty; ;
+			string hpSystemName = string.Empty;
 
 			try
 			{

@@ -303,10 +303,8 @@ namespace IXVEVO
             if (setupTrigger && !ProcessLauncher.IsRunningAsSystem())
             {
                 AppRunningMutex.ReleaseMutex();
-                bool ret;
-                var Arg = Assembly.GetEntryAssembly();
-                ret = ProcessLauncher.LaunchProcessAsActiveUserWithAdminRights(
-                        $"\"{Arg.Location}\" -setup");
+                bool ret = ProcessLauncher.LaunchProcessAsActiveUserWithAdminRights(
+                        $"\"{Assembly.GetEntryAssembly().Location}\" -setup");
                 ReturnCode = ret ? ExitCode.ERROR_SUCCESS : ExitCode.ERROR_INSTALL_FAILED;
                 Shutdown();
                 return;
@@ -397,9 +395,8 @@ namespace IXVEVO
                     InstallLogWriter.Log.WriteLine("Device connected and version out of date. Relaunch and display to user.");
                     Global.Log.Verbose("Will relaunch as user notification.");
                     AppRunningMutex.ReleaseMutex();
-                    var Arg = Assembly.GetEntryAssembly();
                     success = ProcessLauncher.LaunchProcessAsActiveUserWithAdminRights(
-                    $"\"{Arg.Location}\" -usernotify");
+                    $"\"{Assembly.GetEntryAssembly().Location}\" -usernotify");
                     ReturnCode = success ? ExitCode.ERROR_SUCCESS : ExitCode.ERROR_INSTALL_FAILED;
                     Shutdown();
                     return;

@@ -98,7 +98,7 @@ namespace IXVEVO
         {
             get
             {
-                object val = GetValue(AVAILABLE_PACKAGE_VERSION); ;
+                object val = GetValue(AVAILABLE_PACKAGE_VERSION);
                 return (val != null && val is string) ? val.ToString() : null;
             }
             set
@@ -123,7 +123,7 @@ namespace IXVEVO
         {
             get
             {
-                object val = GetValue(INSTALLED_PACKAGE_VERSION); ;
+                object val = GetValue(INSTALLED_PACKAGE_VERSION);
                 return (val != null && val is string) ? val.ToString() : null;
             }
             set
@@ -326,7 +326,7 @@ namespace IXVEVO
         {
             get
             {
-                object val = GetValue(STATUS); ;
+                object val = GetValue(STATUS);
                 return (val != null && val is string) ? val.ToString() : null;
             }
             set
@@ -356,7 +356,7 @@ namespace IXVEVO
         {
             get
             {
-                object val = GetValue(LOG_FILE_LOCATION); ;
+                object val = GetValue(LOG_FILE_LOCATION);
                 return (val != null && val is string) ? val.ToString() : null;
             }
             set
