@@ -10,9 +10,9 @@ namespace FwUpdaterCore
         /// On the register path an mmio of 0 does nothing, which is how systems without a register
         /// are skipped. The ACPI path ignores mmio and discards the success result.
         /// </summary>
-        public static void SetPower(uint mmio, bool set = true, bool viaApci = false)
+        public static void SetPower(uint mmio, bool set = true, bool viaAcpi = false)
         {
-            if (viaApci == false)
+            if (viaAcpi == false)
             {
                 if (mmio != 0)
                 {

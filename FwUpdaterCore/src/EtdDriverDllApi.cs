@@ -64,7 +64,7 @@ namespace FwUpdaterCore
         /// argument and works only on bit 0 of the result.
         /// </summary>
         [DllImport("EtdDrvrSupp.dll", EntryPoint = "EtdDrvrReadMemory", CallingConvention = CallingConvention.Cdecl)]
-        private static extern ulong EtdDrvrReadMemoryx64(ulong tbtForecPowerGpioAdd, uint p);
+        private static extern ulong EtdDrvrReadMemoryx64(ulong tbtForcePowerGpioAdd, uint byteLength);
 
         /// <summary>
         /// The result is a ulong for every size, so callers must mask to the width they asked for.
@@ -112,7 +112,7 @@ namespace FwUpdaterCore
         private static extern bool EtdDrvrWriteMemoryWin32(ulong memAddress, ulong data, uint byteLength);
 
         [DllImport("EtdDrvrSuppWin32.dll", EntryPoint = "EtdDrvrReadMemory", CallingConvention = CallingConvention.Cdecl)]
-        private static extern ulong EtdDrvrReadMemoryWin32(ulong tbtForecPowerGpioAdd, uint p);
+        private static extern ulong EtdDrvrReadMemoryWin32(ulong tbtForcePowerGpioAdd, uint byteLength);
 
         [DllImport("EtdDrvrSuppWin32.dll", EntryPoint = "ReadPciConfig", CallingConvention = CallingConvention.Cdecl)]
         private static extern ulong ReadPciConfigWin32(int bus, int slot, int offset, int size);
@@ -197,11 +197,11 @@ namespace FwUpdaterCore
                 : EtdDrvrWriteMemoryx64(memAddress, data, byteLength);
         }
 
-        public static ulong EtdDrvrReadMemory(ulong tbtForecPowerGpioAdd, uint p)
+        public static ulong EtdDrvrReadMemory(ulong tbtForcePowerGpioAdd, uint byteLength)
         {
             return !Environment.Is64BitProcess
-                ? EtdDrvrReadMemoryWin32(tbtForecPowerGpioAdd, p)
-                : EtdDrvrReadMemoryx64(tbtForecPowerGpioAdd, p);
+                ? EtdDrvrReadMemoryWin32(tbtForcePowerGpioAdd, byteLength)
+                : EtdDrvrReadMemoryx64(tbtForcePowerGpioAdd, byteLength);
         }
 
         public static ulong ReadPciConfig(int bus, int slot, int offset, int size)

@@ -65,19 +65,19 @@ namespace FwUpdaterCore
                 var sImgPath = Path.GetDirectoryName(codeBase);
                 if (sImgPath != null)
                 {
-                    var p = Path.Combine(sImgPath, "bin");
-                    if (Directory.Exists(p))
-                        images.AddRange(Directory.GetFiles(p, "*.bin"));
+                    var binFolder = Path.Combine(sImgPath, "bin");
+                    if (Directory.Exists(binFolder))
+                        images.AddRange(Directory.GetFiles(binFolder, "*.bin"));
                 }
 
                 // GetParent returns null at a drive root; only the first folder is searched then.
                 var sAuxImgPath = Directory.GetParent(sImgPath)?.FullName;
                 if (sAuxImgPath != null)
                 {
-                    var p = Path.Combine(sAuxImgPath, "bin");
-                    if (Directory.Exists(p))
+                    var binFolder = Path.Combine(sAuxImgPath, "bin");
+                    if (Directory.Exists(binFolder))
                     {
-                        images.AddRange(Directory.GetFiles(p, "*.bin"));
+                        images.AddRange(Directory.GetFiles(binFolder, "*.bin"));
                     }
                 }
 
